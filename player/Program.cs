@@ -22,6 +22,15 @@ public static class Program {
 	}
 
 	public static void Run (TextReader input, string data) {
+		Start (data);
+		string line;
+		while ((line = input.ReadLine ()) != null) {
+			Command (line);
+		}
+	}
+
+	/// <summary>Loads scene 0 with PlayerPrefs in data.</summary>
+	public static void Start (string data) {
 		Application.persistentDataPath = data;
 		Application.temporaryCachePath = Path.Combine (data, "cache");
 		Directory.CreateDirectory (Application.temporaryCachePath);
@@ -33,50 +42,50 @@ public static class Program {
 		Engine.scenes[2] = LevelScene;
 		Engine.Load (0);
 		Settle (2);
-		string line;
-		while ((line = input.ReadLine ()) != null) {
-			string[] w = line.Trim ().Split (' ', StringSplitOptions.RemoveEmptyEntries);
-			if (w.Length == 0) {
-				continue;
+	}
+
+	public static void Command (string line) {
+		string[] w = line.Trim ().Split (' ', StringSplitOptions.RemoveEmptyEntries);
+		if (w.Length == 0) {
+			return;
+		}
+		Console.WriteLine ("> " + line.Trim ());
+		switch (w[0]) {
+		case "show":
+			Show ();
+			break;
+		case "click":
+			Click (string.Join (" ", w, 1, w.Length - 1));
+			break;
+		case "swipe":
+			Vector3 dir = w[3] == "left" ? new Vector3 (-1, 0, 0) : w[3] == "right" ? new Vector3 (1, 0, 0) : w[3] == "up" ? new Vector3 (0, 1, 0) : new Vector3 (0, -1, 0);
+			Press (int.Parse (w[1]), int.Parse (w[2]), dir);
+			break;
+		case "tap":
+			Press (int.Parse (w[1]), int.Parse (w[2]), new Vector3 ());
+			break;
+		case "drag":
+			Drag (float.Parse (w[1]));
+			break;
+		case "toggle":
+			Toggle t = Named<Toggle> (w[1]);
+			if (t != null) {
+				t.isOn = !t.isOn;
 			}
-			Console.WriteLine ("> " + line.Trim ());
-			switch (w[0]) {
-			case "show":
-				Show ();
-				break;
-			case "click":
-				Click (string.Join (" ", w, 1, w.Length - 1));
-				break;
-			case "swipe":
-				Vector3 dir = w[3] == "left" ? new Vector3 (-1, 0, 0) : w[3] == "right" ? new Vector3 (1, 0, 0) : w[3] == "up" ? new Vector3 (0, 1, 0) : new Vector3 (0, -1, 0);
-				Press (int.Parse (w[1]), int.Parse (w[2]), dir);
-				break;
-			case "tap":
-				Press (int.Parse (w[1]), int.Parse (w[2]), new Vector3 ());
-				break;
-			case "drag":
-				Drag (float.Parse (w[1]));
-				break;
-			case "toggle":
-				Toggle t = Named<Toggle> (w[1]);
-				if (t != null) {
-					t.isOn = !t.isOn;
-				}
-				Settle (1);
-				break;
-			case "key":
-				Input.keyDown = KeyCode.Escape;
-				Settle (2);
-				break;
-			case "wait":
-				for (int i = 0; i < float.Parse (w[1]) * 60; i++) {
-					Engine.Frame ();
-				}
-				break;
-			default:
-				Console.WriteLine ("commands: show, click NAME, swipe ROW COL left|right|up|down, tap ROW COL, drag DX, toggle NAME, key escape, wait SECONDS");
-				break;
+			Settle (1);
+			break;
+		case "key":
+			Input.keyDown = KeyCode.Escape;
+			Settle (2);
+			break;
+		case "wait":
+			for (int i = 0; i < float.Parse (w[1]) * 60; i++) {
+				Engine.Frame ();
 			}
+			break;
+		default:
+			Console.WriteLine ("commands: show, click NAME, swipe ROW COL left|right|up|down, tap ROW COL, drag DX, toggle NAME, key escape, wait SECONDS");
+			break;
 		}
 	}
 
@@ -176,7 +185,7 @@ public static class Program {
 			LevelGameController game = Find<LevelGameController> ();
 			bool up = go.transform.localRotation.angle != 0;
 			Vector3 cell = go.transform.position - (up ? new Vector3 (0, game.BoxSize.y / 2, 0) : new Vector3 (game.BoxSize.x / 2, 0, 0));
-			Console.WriteLine ("overlay HintArrow: swipe " + Call (game, "GetRow", cell) + " " + Call (game, "GetCol", cell) + (up ? " up" : " right"));
+			Console.WriteLine ("overlay HintArrow: " + Call (game, "GetRow", cell) + " " + Call (game, "GetCol", cell) + (up ? " up" : " right"));
 		} else if (overlays.Contains (go)) {
 			Console.WriteLine ("overlay " + go.name);
 		}
