@@ -317,9 +317,7 @@ namespace UnityEngine {
 							Call (b, "OnEnable");
 						}
 					} else if (b.onEnabled) {
-						b.onEnabled = false;
-						routines.RemoveAll (r => r.owner == b);
-						Call (b, "OnDisable");
+						Disable (b);
 					}
 				}
 			}
@@ -334,21 +332,25 @@ namespace UnityEngine {
 			}
 			go.transform.SetParent (null);
 			foreach (Transform child in go.transform.children.ToArray ()) {
-				child.SetParent (null);
 				Remove (child.gameObject);
 			}
 			foreach (Component c in go.components) {
 				if (c is MonoBehaviour b) {
-					routines.RemoveAll (r => r.owner == b);
 					if (b.onEnabled) {
-						b.onEnabled = false;
-						Call (b, "OnDisable");
+						Disable (b);
 					}
 					if (b.awoken) {
 						Call (b, "OnDestroy");
 					}
 				}
 			}
+		}
+
+		/// <summary>Stops the behaviour's coroutines, as Unity does, and calls OnDisable.</summary>
+		static void Disable (MonoBehaviour b) {
+			b.onEnabled = false;
+			routines.RemoveAll (r => r.owner == b);
+			Call (b, "OnDisable");
 		}
 
 		static void Call (MonoBehaviour b, string name) {
@@ -423,25 +425,24 @@ namespace UnityEngine {
 		static Dictionary<string, string> values;
 		static string loaded;
 
-		static string File {
-			get {
-				string path = Path.Combine (Application.persistentDataPath, "prefs.txt");
-				if (path != loaded) {
-					loaded = path;
-					values = new Dictionary<string, string> ();
-					if (System.IO.File.Exists (path)) {
-						foreach (string line in System.IO.File.ReadAllLines (path)) {
-							string[] kv = line.Split ('\t', 2);
-							values[kv[0]] = kv[1];
-						}
+		/// <summary>The file's path, its values read in when the path has changed.</summary>
+		static string Loaded () {
+			string path = Path.Combine (Application.persistentDataPath, "prefs.txt");
+			if (path != loaded) {
+				loaded = path;
+				values = new Dictionary<string, string> ();
+				if (File.Exists (path)) {
+					foreach (string line in File.ReadAllLines (path)) {
+						string[] kv = line.Split ('\t', 2);
+						values[kv[0]] = kv[1];
 					}
 				}
-				return path;
 			}
+			return path;
 		}
 
 		public static string GetString (string key, string defaultValue = "") {
-			_ = File;
+			Loaded ();
 			return values.TryGetValue (key, out string v) ? v : defaultValue;
 		}
 
@@ -450,14 +451,14 @@ namespace UnityEngine {
 		}
 
 		public static void SetString (string key, string value) {
-			string path = File;
+			string path = Loaded ();
 			values[key] = value;
 			List<string> lines = new List<string> ();
 			foreach (KeyValuePair<string, string> kv in values) {
 				lines.Add (kv.Key + "\t" + kv.Value);
 			}
 			Directory.CreateDirectory (Application.persistentDataPath);
-			System.IO.File.WriteAllLines (path, lines);
+			File.WriteAllLines (path, lines);
 		}
 
 		public static void SetInt (string key, int value) {

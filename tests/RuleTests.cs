@@ -128,9 +128,14 @@ public class RuleTests {
 		Assert.Equal (96, ids.Count);
 	}
 
+	/// <summary>Drops the layer GlobalLevelSelector has read, so that its next Load reads PlayerPrefs.</summary>
+	static void ForgetLoadedLayer () {
+		typeof (GlobalLevelSelector).GetField ("layer", BindingFlags.Static | BindingFlags.NonPublic).SetValue (null, null);
+	}
+
 	static string NewData () {
 		Application.persistentDataPath = Directory.CreateTempSubdirectory ().FullName;
-		typeof (GlobalLevelSelector).GetField ("layer", BindingFlags.Static | BindingFlags.NonPublic).SetValue (null, null);
+		ForgetLoadedLayer ();
 		return Application.persistentDataPath;
 	}
 
@@ -143,7 +148,7 @@ public class RuleTests {
 		layer.hints.Add (new PersistentLayer.Hint { Level = "101", Hints = 2 });
 		layer.hintsRemaining = 3;
 		GlobalLevelSelector.Save ();
-		typeof (GlobalLevelSelector).GetField ("layer", BindingFlags.Static | BindingFlags.NonPublic).SetValue (null, null);
+		ForgetLoadedLayer ();
 		PersistentLayer again = GlobalLevelSelector.Load ();
 		Assert.NotSame (layer, again);
 		Assert.Equal (JsonUtility.ToJson (layer), JsonUtility.ToJson (again));
