@@ -320,8 +320,8 @@ public class HintAndHelpController : MonoBehaviour, IStoreListener {
     private void SetRewardVideoTime(TimeSpan period)
     {
         string rref = (period.Hours + "h " + period.Minutes + "m " + period.Seconds + "s");
-        // The day prefix shows only above one full day, since Hours alone drops whole days.
-        if (period.TotalDays > 1)
+        // The day prefix shows from one full day on, since Hours alone drops whole days.
+        if (period.Days > 0)
         {
             rref = period.Days + "d " + rref;
         }
