@@ -59,7 +59,7 @@ public class ScrollRectSnap_CS : MonoBehaviour {
     panelSwitch.Invoke(currentIndex);
   }
 
-  void OnGUI() {
+  void LateUpdate() {
     if (crossFading) {
       crossTimer += Time.deltaTime;
       int idx = Mathf.RoundToInt(crossTimer * fadeSteps);

@@ -265,7 +265,15 @@ namespace UnityEngine {
 			}
 			foreach (MonoBehaviour b in live) {
 				if (b.onEnabled) {
-					Call (b, "OnGUI");
+					Call (b, "LateUpdate");
+				}
+			}
+			// OnGUI runs once an event, and each frame has at least a Layout and a Repaint event.
+			for (int guiEvent = 0; guiEvent < 2; guiEvent++) {
+				foreach (MonoBehaviour b in live) {
+					if (b.onEnabled) {
+						Call (b, "OnGUI");
+					}
 				}
 			}
 			Input.mouseDown = false;

@@ -154,6 +154,22 @@ public class RuleTests {
 		Assert.Equal (JsonUtility.ToJson (layer), JsonUtility.ToJson (again));
 	}
 
+	/// <summary>Job 3's background cross-fade, in this process to see it halfway through its second.</summary>
+	[Fact]
+	public void CityBackgroundsCrossFadeOverOneSecond () {
+		Program.Start (NewData ());
+		Program.Command ("click Europe");
+		ScrollRectSnap_CS scroller = Engine.objects.Find (go => go.GetComponent<ScrollRectSnap_CS> () != null).GetComponent<ScrollRectSnap_CS> ();
+		Input.mousePosition = new Vector3 (540, 960, 0);
+		scroller.StartDrag ();
+		Input.mousePosition = new Vector3 (0, 960, 0);
+		scroller.EndDrag ();
+		for (int i = 0; i < 30; i++) {
+			Engine.Frame ();
+		}
+		Assert.InRange (scroller.backgroundImage2.color.a, 0.4f, 0.6f);
+	}
+
 	/// <summary>Job 9, in this process so that the test itself can switch the store to approve.</summary>
 	[Fact]
 	public void StoreDeclinesUnlessTheTestApproves () {
