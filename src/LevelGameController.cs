@@ -752,6 +752,7 @@ public class LevelGameController : MonoBehaviour {
 
 		string saveFileName = Path.Combine (Application.temporaryCachePath, "level" + DateTime.Now.ToString ("MMddyy_hhmmss") + ".png");
 		File.WriteAllBytes (saveFileName, image.EncodeToPNG ());
+		Destroy (image);
 
 		// restore states
 		GL.PopMatrix ();

@@ -22,7 +22,9 @@ namespace UnityEngine {
 		}
 
 		public static void Destroy (Object obj) {
-			Engine.destroyed.Add ((GameObject)obj);
+			if (obj is GameObject go) {
+				Engine.destroyed.Add (go);
+			}
 		}
 
 		public static void DontDestroyOnLoad (Object obj) {
