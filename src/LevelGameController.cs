@@ -46,7 +46,7 @@ public class LevelGameController : MonoBehaviour {
 	/// Placeholder only; Start replaces it with a point derived from the camera, so grid positions
 	/// are valid only after Start has run.
 	/// </summary>
-	Vector2 BottomRight = new Vector2 (-2.37f, -4.37f);
+	Vector2 BottomLeft = new Vector2 (-2.37f, -4.37f);
 	public readonly Vector2 BoxSize = new Vector2 (1.55f, 1.55f);
 	public float swapGap = 0.5f;
 	float firstTap;
@@ -65,7 +65,7 @@ public class LevelGameController : MonoBehaviour {
 	private Vector2 GetPosition(int row, int col) {
 		float gx = BoxSize.x * (1.0f + boxGap * 2.0f);
 		float gy = BoxSize.y * (1.0f + boxGap * 2.0f);
-		Vector2 deltaGap = BottomRight + BoxSize * boxGap;
+		Vector2 deltaGap = BottomLeft + BoxSize * boxGap;
 		return deltaGap + new Vector2(col * gx, row * gy);
 	}
 
@@ -74,11 +74,11 @@ public class LevelGameController : MonoBehaviour {
 	/// outside the field, so Field's indexer has to cope with it.
 	/// </summary>
 	private int GetCol(Vector3 position) {
-		return Mathf.RoundToInt ((position.x - BottomRight.x - BoxSize.x * boxGap) / (BoxSize.x * (1.0f + boxGap * 2.0f)));
+		return Mathf.RoundToInt ((position.x - BottomLeft.x - BoxSize.x * boxGap) / (BoxSize.x * (1.0f + boxGap * 2.0f)));
 	}
 
 	private int GetRow(Vector3 position) {
-		return Mathf.RoundToInt ((position.y - BottomRight.y - BoxSize.y * boxGap) / (BoxSize.y * (1.0f + boxGap * 2.0f)));
+		return Mathf.RoundToInt ((position.y - BottomLeft.y - BoxSize.y * boxGap) / (BoxSize.y * (1.0f + boxGap * 2.0f)));
 	}
 
 	/// <summary>
@@ -90,14 +90,11 @@ public class LevelGameController : MonoBehaviour {
 		if (offset) {
 			of.x = Camera.main.orthographicSize * 2.0f * Camera.main.aspect;
 		}
-		// The loop variable named y runs to Field.Cols and is passed as the second index, matching
-		// field[row, col] as used elsewhere.
-		for (int y = 0; y < Field.Cols; y++) {
-			for (int x = 0; x < Field.Rows; x++) {
-				box tmp = field [x, y];
-				if (tmp != null) {
-					GameObject go = Instantiate (boxes[tmp.Type], GetPosition (tmp.Row, tmp.Col) + of, Quaternion.identity) as GameObject;
-					tmp.go = go;
+		for (int col = 0; col < Field.Cols; col++) {
+			for (int row = 0; row < Field.Rows; row++) {
+				box b = field [row, col];
+				if (b != null) {
+					b.go = Instantiate (boxes[b.Type], GetPosition (b.Row, b.Col) + of, Quaternion.identity);
 				}
 			}
 		}
@@ -144,9 +141,9 @@ public class LevelGameController : MonoBehaviour {
 
 		// The grid's anchor sits at screen centre, 194/1920 of the height up from the bottom, then
 		// moves half a box up and three boxes left, so a six-column grid is centred.
-		BottomRight = Camera.main.ScreenToWorldPoint(new Vector3(Camera.main.pixelWidth / 2, Camera.main.pixelHeight * 194 / 1920f, Camera.main.nearClipPlane));
-		BottomRight.y += BoxSize.y / 2;
-		BottomRight.x -= BoxSize.x * 3;
+		BottomLeft = Camera.main.ScreenToWorldPoint(new Vector3(Camera.main.pixelWidth / 2, Camera.main.pixelHeight * 194 / 1920f, Camera.main.nearClipPlane));
+		BottomLeft.y += BoxSize.y / 2;
+		BottomLeft.x -= BoxSize.x * 3;
 
 		field = new Field ();
 		field.Load (GlobalLevelSelector.CitySelected, boxes.Length);
@@ -190,7 +187,7 @@ public class LevelGameController : MonoBehaviour {
 	IEnumerator EraseBoxes(List<box> erased) {
 		List<GameObject> animations = new List<GameObject>();
 		foreach (var b in erased) {
-			GameObject go = Instantiate(eraseParticles, GetPosition(b.Row, b.Col), Quaternion.AngleAxis(UnityEngine.Random.value * 360, new Vector3(0.0f, 0.0f, 1.0f))) as GameObject;
+			GameObject go = Instantiate(eraseParticles, GetPosition(b.Row, b.Col), Quaternion.AngleAxis(UnityEngine.Random.value * 360, new Vector3(0.0f, 0.0f, 1.0f)));
 			float scale = 0.7f + 0.4f * UnityEngine.Random.value;
 			go.transform.localScale = new Vector3(scale, scale, 1.0f);
 			b.go.SetActive (false);
@@ -253,22 +250,22 @@ public class LevelGameController : MonoBehaviour {
 			break;
 		case State.None:
 			// Input is ignored while any overlay listed in blockInputIfActive is shown.
-			bool s = true;
+			bool inputAllowed = true;
 			foreach (GameObject go in blockInputIfActive) {
 				if (go.gameObject.activeSelf) {
-					s = false;
+					inputAllowed = false;
 					break;
 				}
 			}
-			if (s == false) {
+			if (inputAllowed == false) {
 				break;
 			}
 			if (Input.GetMouseButtonDown(0)) {
 				Vector3 mousePosition = Camera.main.ScreenToWorldPoint(Input.mousePosition);
-				box bm = field[GetRow(mousePosition), GetCol(mousePosition)];
-				if (bm != null) {
-					dragState.target_start = bm.go.transform.position;
-					dragState.target = bm;
+				box pressed = field[GetRow(mousePosition), GetCol(mousePosition)];
+				if (pressed != null) {
+					dragState.target_start = pressed.go.transform.position;
+					dragState.target = pressed;
 					dragState.opposite = null;
 					dragState.click = mousePosition;
 					gameState = State.Dragging;
@@ -434,20 +431,20 @@ public class LevelGameController : MonoBehaviour {
 			}
 			break;
 		case State.AnimatingFalling:
-			// Fall speed grows by 100 units/s each second; finished actually means "still
-			// falling", and the state moves on once every box has reached its cell.
+			// Fall speed grows by 100 units/s each second; the state moves on once every box has
+			// reached its cell.
 			fallingV += 100.0f * Time.deltaTime;
-			bool finished = false;
+			bool falling = false;
 			foreach (box b in fallingBoxes) {
 				Vector3 endPos = GetPosition (b.Row, b.Col);
 				b.go.transform.position -= new Vector3 (0, fallingV * Time.deltaTime, 0);
 				if (b.go.transform.position.y <= endPos.y) {
 					b.go.transform.position = new Vector3 (endPos.x, endPos.y, b.go.transform.position.z);
 				} else {
-					finished = true;
+					falling = true;
 				}
 			}
-			if (!finished) {
+			if (!falling) {
 				gameState = State.TryErasure;
 			}
 			break;
