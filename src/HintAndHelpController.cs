@@ -256,7 +256,6 @@ public class HintAndHelpController : MonoBehaviour, IStoreListener {
         int lastWatch = PlayerPrefs.GetInt("lastAdWatched", 0);
         if (lastWatch != 0)
         {
-            System.DateTime CurrUTCTime = System.DateTime.UtcNow;
             int utcTimeInSeconds = (int)((System.DateTime.UtcNow - epochStart).TotalSeconds);
             int period = GetWatchDelay();
 
@@ -283,7 +282,6 @@ public class HintAndHelpController : MonoBehaviour, IStoreListener {
     public void UpdateRewardVideoUI()
     {
         int lastWatch = PlayerPrefs.GetInt("lastAdWatched", 0);
-        System.DateTime CurrUTCTime = System.DateTime.UtcNow;
         int utcTimeInSeconds = (int)((System.DateTime.UtcNow - epochStart).TotalSeconds);
         int period = GetWatchDelay();
 
@@ -319,14 +317,14 @@ public class HintAndHelpController : MonoBehaviour, IStoreListener {
 
     private void SetRewardVideoTime(TimeSpan period)
     {
-        string rref = (period.Hours + "h " + period.Minutes + "m " + period.Seconds + "s");
+        string label = (period.Hours + "h " + period.Minutes + "m " + period.Seconds + "s");
         // The day prefix shows from one full day on, since Hours alone drops whole days.
         if (period.Days > 0)
         {
-            rref = period.Days + "d " + rref;
+            label = period.Days + "d " + label;
         }
 
-        Get1Price.text = rref;
+        Get1Price.text = label;
         Get1.interactable = false;
     }
 

@@ -132,11 +132,11 @@ public class PurchaseController : MonoBehaviour, IStoreListener {
     return PurchaseProcessingResult.Complete;
   }
 
-  public void OnPurchaseFailed(Product i, PurchaseFailureReason p) {
-    Debug.Log(String.Format("FAIL: {0}, reason {1}", i.definition.storeSpecificId, p));
+  public void OnPurchaseFailed(Product product, PurchaseFailureReason failureReason) {
+    Debug.Log(String.Format("FAIL: {0}, reason {1}", product.definition.storeSpecificId, failureReason));
 
     if (Target != null) {
-      Target.OnPurchaseFailed(i, p);
+      Target.OnPurchaseFailed(product, failureReason);
     }
   }
 
@@ -197,7 +197,6 @@ public class PurchaseController : MonoBehaviour, IStoreListener {
     PersistentLayer persist = GlobalLevelSelector.Load();
     persist.hintsRemaining += 1;
     GlobalLevelSelector.Save();
-    DateTime t = DateTime.UtcNow;
     int secondsSinceStart = (int)(DateTime.UtcNow - HintAndHelpController.epochStart).TotalSeconds;
     PlayerPrefs.SetInt("lastAdWatched", secondsSinceStart);
     PlayerPrefs.SetInt("rewardsCollected", PlayerPrefs.GetInt("rewardsCollected", 0) + 1);
