@@ -38,8 +38,8 @@ public class ScrollRectSnap_CS : MonoBehaviour {
   void Start() {
       bttnDistance = (int)Mathf.Abs(bttn[1].GetComponent<RectTransform>().anchoredPosition.x - bttn[0].GetComponent<RectTransform>().anchoredPosition.x);
 
-      float parallaxMin = ((float)parallaxRange / ((float)bttn.Length + 10));
-      parallaxScale = (parallaxMin / (float)bttnDistance);
+      float parallaxMin = ((float)parallaxRange / (bttn.Length + 10));
+      parallaxScale = (parallaxMin / bttnDistance);
 
       if (parallaxImage != null) {
         parallaxPosition = Mathf.RoundToInt((panel.anchoredPosition.x - center.anchoredPosition.x + bttnDistance/2) * parallaxScale);
