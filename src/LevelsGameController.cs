@@ -57,12 +57,12 @@ public class LevelsGameController : MonoBehaviour {
 			doc.LoadXml(GlobalLevelSelector.ContinentSelected[i].text);
       CityPanels[i].GetChild(0).GetComponent<Text>().text = GlobalLevelSelector.ContinentSelected[i].name;
 
-			XmlNodeList levelID = doc.GetElementsByTagName("level");
+			XmlNodeList levels = doc.GetElementsByTagName("level");
 			for (int j = 0; j < CityPanels[i].GetChild(1).childCount; j++) {
         Transform btn = CityPanels[i].GetChild(1).GetChild(j);
         LevelSelectButton levelBtn = btn.GetComponent<LevelSelectButton>();
         levelBtn.city = GlobalLevelSelector.ContinentSelected[i];
-				levelBtn.levelId = levelID.Item(j).Attributes["id"].Value;
+				levelBtn.levelId = levels.Item(j).Attributes["id"].Value;
         levelBtn.levelIndex = j + 1;
 
 				if (premadeLevelNumber + j < continent.LastSolved) {

@@ -31,9 +31,9 @@ public class SelectLastContinent : MonoBehaviour {
 
           XmlDocument doc = new XmlDocument();
           doc.LoadXml(continentSelect.CityAssets[j].text);
-          XmlNodeList levelID = doc.GetElementsByTagName("level");
-          for (int k = 0; k < levelID.Count; k++) {
-            string levelId = levelID.Item(k).Attributes["id"].Value;
+          XmlNodeList levels = doc.GetElementsByTagName("level");
+          for (int k = 0; k < levels.Count; k++) {
+            string levelId = levels.Item(k).Attributes["id"].Value;
             for (int l = 0; l < persist.hints.Count; l++) {
               if (persist.hints[l].Level == levelId) {
                 int count = 0;
