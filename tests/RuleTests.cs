@@ -154,7 +154,7 @@ public class RuleTests {
 		Assert.Equal (JsonUtility.ToJson (layer), JsonUtility.ToJson (again));
 	}
 
-	/// <summary>Job 3's background cross-fade, in this process to see it halfway through its second.</summary>
+	/// <summary>The city backgrounds' cross-fade, in this process to see it halfway through its second.</summary>
 	[Fact]
 	public void CityBackgroundsCrossFadeOverOneSecond () {
 		Program.Start (NewData ());
@@ -170,7 +170,7 @@ public class RuleTests {
 		Assert.InRange (scroller.backgroundImage2.color.a, 0.4f, 0.6f);
 	}
 
-	/// <summary>Job 9, in this process so that the test itself can switch the store to approve.</summary>
+	/// <summary>Buying hints, in this process so that the test itself can switch the store to approve.</summary>
 	[Fact]
 	public void StoreDeclinesUnlessTheTestApproves () {
 		StringWriter output = new StringWriter ();

@@ -7,8 +7,8 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The jobs of the game, each run through the player as a user types it.</summary>
-public class JobTests {
+/// <summary>What a user does in the game, each run through the player as the user types it.</summary>
+public class PlayerTests {
 	/// <summary>A data folder, with the default continent solved up to lastSolved when given.</summary>
 	static string Data (int lastSolved = -1, int hints = 5, string prefs = "", params PersistentLayer.Hint[] used) {
 		string dir = Directory.CreateTempSubdirectory ().FullName;
